@@ -1,0 +1,1 @@
+namespace interop.UIAutomationCore {    [global::System.Runtime.InteropServices.TypeIdentifierAttribute("944DE083-8FB8-45CF-BCB7-C477ACB2F897", "interop.UIAutomationCore.AutomationElementMode")]    public enum AutomationElementMode {                AutomationElementMode_None = 0,                AutomationElementMode_Full = 1,    }}

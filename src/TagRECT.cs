@@ -1,0 +1,2 @@
+namespace interop.UIAutomationCore {        [global::System.Runtime.InteropServices.StructLayoutAttribute(global::System.Runtime.InteropServices.LayoutKind.Sequential, Pack=4)]    [global::System.Runtime.InteropServices.TypeIdentifierAttribute("944DE083-8FB8-45CF-BCB7-C477ACB2F897", "interop.UIAutomationCore.tagRECT")]    public struct tagRECT {                public int left;                public int top;                public int right;                public int bottom;
+    }}

@@ -1,0 +1,1 @@
+namespace interop.UIAutomationCore {    [global::System.Runtime.InteropServices.TypeIdentifierAttribute("944DE083-8FB8-45CF-BCB7-C477ACB2F897", "interop.UIAutomationCore.TextPatternRangeEndpoint")]    public enum TextPatternRangeEndpoint {                TextPatternRangeEndpoint_Start = 0,                TextPatternRangeEndpoint_End = 1,    }}
