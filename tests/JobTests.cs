@@ -43,9 +43,10 @@ public class JobTests : IUIAutomationFocusChangedEventHandler {
         range.ExpandToEnclosingUnit(TextUnit.TextUnit_Word);
         Assert.Equal(new double[] { 42, 10, 24, 16, 10, 26, 48, 16 }, range.GetBoundingRectangles());
         Assert.Equal(-3, range.MoveEndpointByUnit(TextPatternRangeEndpoint.TextPatternRangeEndpoint_End, TextUnit.TextUnit_Word, -5));
-        Assert.Empty(range.GetBoundingRectangles());
+        range.ExpandToEnclosingUnit(TextUnit.TextUnit_Word);
+        Assert.Equal(new double[] { 10, 10, 32, 16 }, range.GetBoundingRectangles());
         Assert.Equal(1, range.MoveEndpointByUnit(TextPatternRangeEndpoint.TextPatternRangeEndpoint_Start, TextUnit.TextUnit_Line, 1));
-        range.ExpandToEnclosingUnit(TextUnit.TextUnit_Character);
+        range.MoveEndpointByUnit(TextPatternRangeEndpoint.TextPatternRangeEndpoint_End, TextUnit.TextUnit_Character, 1);
         Assert.Equal(new double[] { 10, 26, 8, 16 }, range.GetBoundingRectangles());
         range.ExpandToEnclosingUnit(TextUnit.TextUnit_Document);
         Assert.Equal(new double[] { 10, 10, 56, 16, 10, 26, 80, 16 }, range.GetBoundingRectangles());
