@@ -22,7 +22,7 @@ namespace interop.UIAutomationCore {
         }
 
         public IUIAutomationElement GetFocusedElementBuildCache(IUIAutomationCacheRequest cacheRequest) =>
-            focused == null ? null : new Element(focused, (CacheRequest)cacheRequest);
+            new Element(focused, (CacheRequest)cacheRequest);
 
         public IUIAutomationCacheRequest CreateCacheRequest() => new CacheRequest();
 
@@ -45,7 +45,7 @@ namespace interop.UIAutomationCore {
         public readonly HashSet<int> Ids = new();
         public void AddProperty(int propertyId) => Ids.Add(propertyId);
         public void AddPattern(int patternId) => Ids.Add(patternId);
-        public AutomationElementMode AutomationElementMode { get; set; } = AutomationElementMode.AutomationElementMode_Full;
+        public AutomationElementMode AutomationElementMode { get; set; }
     }
 
     class Element(Field control, CacheRequest request) : IUIAutomationElement {
@@ -61,7 +61,7 @@ namespace interop.UIAutomationCore {
         public IUIAutomationTextRangeArray GetSelection() => this;
         public int Length => 1;
         public IUIAutomationTextRange GetElement(int index) =>
-            index == 0 ? new TextRange(control, control.SelectionStart, control.SelectionStart + control.SelectionLength) : throw new ArgumentOutOfRangeException(nameof(index));
+            new TextRange(control, control.SelectionStart, control.SelectionStart + control.SelectionLength);
     }
 
     class TextRange(Field control, int start, int end) : IUIAutomationTextRange {
