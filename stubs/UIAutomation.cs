@@ -70,7 +70,7 @@ namespace interop.UIAutomationCore {
         bool IsBoundary(TextUnit unit, int p) => p <= 0 || p >= Text.Length || unit switch {
             TextUnit.TextUnit_Character => true,
             TextUnit.TextUnit_Word => char.IsWhiteSpace(Text[p - 1]) && !char.IsWhiteSpace(Text[p]),
-            TextUnit.TextUnit_Line or TextUnit.TextUnit_Paragraph => Text[p - 1] == '\n',
+            TextUnit.TextUnit_Line => Text[p - 1] == '\n',
             _ => false,
         };
 
